@@ -57,8 +57,6 @@ class Fleet(BaseHTTPRequestHandler):
         raw = self.rfile.read(int(self.headers.get("Content-Length") or 0)).decode("utf-8", "replace")
         path = urlparse(self.path).path
         with LOCK:
-            for old in [k for k, v in LINKS.items() if time.time() - v["created"] > 2 * LIFETIME]:
-                del LINKS[old]
             if path == "/api/maker-link/approve":
                 link = LINKS.get(parse_qs(raw).get("link_id", [""])[0])
                 if not link or time.time() - link["created"] > LIFETIME:
