@@ -203,7 +203,7 @@ sealed class MakerForm: Form {
                 token.ThrowIfCancellationRequested();
                 if (ready.Count == 0) {
                     string shown = windows ? "Plug in a USB stick of 16 GB or more. Soltato will check again automatically." : "Plug in a USB stick of 8 GB or more. Soltato will check again automatically.";
-                    foreach (Engine.Candidate candidate1 in candidates) shown += "\n\n" + candidate1.Model + ": " + candidate1.Reason;
+                    foreach (Engine.Candidate rejected in candidates) shown += "\n\n" + rejected.Model + ": " + rejected.Reason;
                     PostUi(delegate { State("Looking for a USB stick", shown); });
                     if (token.WaitHandle.WaitOne(3000)) token.ThrowIfCancellationRequested();
                 } else if (ready.Count == 1) candidate = ready[0]; else {
@@ -437,8 +437,8 @@ sealed class MakerForm: Form {
         else return "The USB maker could not finish. Check the USB stick and try again. Details are saved for Soltato support.";
     }
 
-    static string RandomHex(int length) {
-        byte[] bytes = new byte[length];
+    static string RandomHex(int byteCount) {
+        byte[] bytes = new byte[byteCount];
         using (RandomNumberGenerator random = RandomNumberGenerator.Create()) random.GetBytes(bytes);
         return BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant();
     }
@@ -478,8 +478,8 @@ sealed class MakerForm: Form {
                     total += received;
                 }
                 if (total > 16384) throw new InvalidOperationException("The Fleet Manager returned an invalid response.");
-                string body2 = new string(buffer, 0, total);
-                Dictionary<string, object> result = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(body2);
+                string json = new string(buffer, 0, total);
+                Dictionary<string, object> result = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json);
                 if (result == null) throw new InvalidOperationException("The Fleet Manager returned an invalid response.");
                 return result;
             }
@@ -509,9 +509,9 @@ sealed class MakerForm: Form {
                 }
             } catch { }
         }
-        string[] roots2 = new string[] { Environment.GetEnvironmentVariable("ProgramFiles"), Environment.GetEnvironmentVariable("ProgramFiles(x86)"), Environment.GetEnvironmentVariable("LOCALAPPDATA") };
-        for (int j = 0; j < roots2.Length; j++) {
-            string root = roots2[j]; if (string.IsNullOrEmpty(root)) continue;
+        string[] folders = new string[] { Environment.GetEnvironmentVariable("ProgramFiles"), Environment.GetEnvironmentVariable("ProgramFiles(x86)"), Environment.GetEnvironmentVariable("LOCALAPPDATA") };
+        for (int j = 0; j < folders.Length; j++) {
+            string root = folders[j]; if (string.IsNullOrEmpty(root)) continue;
             string path = Path.Combine(root, "Google\\Chrome\\Application\\chrome.exe");
             if (File.Exists(path)) return path;
         }
