@@ -154,7 +154,7 @@ sealed class MakerForm: Form {
             // lowercase hex chars before either happens.
             if (!Regex.IsMatch(linkId, "\\A[0-9a-f]{32}\\z")) throw new InvalidOperationException("The Fleet Manager returned an invalid link.");
             token.ThrowIfCancellationRequested();
-            string linkUrl = "https://fleet.soltato.example/make-node.html?link=" + linkId;
+            string linkUrl = FleetOrigin + "/make-node.html?link=" + linkId;
             try { OpenBrowser(linkUrl); } catch { }
             PostUi(delegate {
                 // The check runs on the UI thread, so a cancel that happened after posting still
@@ -340,7 +340,7 @@ sealed class MakerForm: Form {
             // IOException means the download is still busy and is retried on the next tick; an
             // access error stops the watch.
             watch.Tick += delegate { try { string path = WindowsMedia.CompletedDownload(downloads, started); if (path != null) verify(path); } catch (IOException) { status.Text = "Waiting for the download. You can also choose the completed ISO above."; } catch (UnauthorizedAccessException) { watch.Stop(); status.Text = "Choose the completed ISO above; Downloads could not be watched."; } };
-            download.Click += delegate { started = DateTime.UtcNow; downloads = WindowsMedia.DownloadsFolder(); try { OpenBrowser("https://www.microsoft.com/en-us/software-download/windows11"); } catch { status.Text = "Open microsoft.com/software-download/windows11, then choose the completed ISO above."; return; } status.Text = "Waiting for the Windows download in Downloads… Choose the x64 disk image and language on Microsoft's page. Saved elsewhere? Use Choose an existing ISO."; watch.Start(); };
+            download.Click += delegate { started = DateTime.UtcNow; downloads = WindowsMedia.DownloadsFolder(); try { OpenBrowser(WindowsMedia.DownloadPage); } catch { status.Text = "Open microsoft.com/software-download/windows11, then choose the completed ISO above."; return; } status.Text = "Waiting for the Windows download in Downloads… Choose the x64 disk image and language on Microsoft's page. Saved elsewhere? Use Choose an existing ISO."; watch.Start(); };
             browse.Click += delegate { using (OpenFileDialog dialog = new OpenFileDialog{Filter = "Windows ISO (*.iso)|*.iso", CheckFileExists = true}) if (dialog.ShowDialog(picker) == DialogResult.OK) verify(dialog.FileName); };
             // The default choice is Ubuntu with no ISO.
             next.Click += delegate { chosen = new MediaChoice(); picker.DialogResult = DialogResult.OK; };
