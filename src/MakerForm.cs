@@ -197,7 +197,6 @@ sealed class MakerForm: Form {
             // Rescans every 3 seconds until exactly one stick is usable or the user picks one.
             // Unusable sticks are listed with the reason they were rejected.
             while (candidate == null) {
-                Action askStick = null;
                 List<Engine.Candidate> candidates = Engine.Inspect(token, out wifiConnected, out wifiCandidates, media.Target);
                 List<Engine.Candidate> ready = candidates.FindAll(delegate(Engine.Candidate c) { return string.IsNullOrEmpty(c.Reason); });
                 token.ThrowIfCancellationRequested();
@@ -210,8 +209,7 @@ sealed class MakerForm: Form {
                     // The picker has to run on the UI thread. Invoke blocks until it closes, so
                     // candidate is set before the check below. A null result means the user
                     // cancelled.
-                    if (askStick == null) askStick = delegate { candidate = ChooseStick(ready); };
-                    Invoke(askStick);
+                    Invoke(new Action(delegate { candidate = ChooseStick(ready); }));
                     if (candidate == null) { PostUi(delegate { State("Cancelled", "No USB was changed."); retry.Visible = true; }); return; }
                 }
             }
@@ -314,8 +312,7 @@ sealed class MakerForm: Form {
             System.Windows.Forms.Timer watch = new System.Windows.Forms.Timer { Interval = 3000 };
             CancellationTokenSource selection = new CancellationTokenSource();
             Action update = delegate { bool windows = mode.SelectedIndex == 1; foreach (Control c in new Control[]{detail, download, browse, status, decisions}) c.Visible = windows; mode.Enabled = !verifying; download.Enabled = !verifying; browse.Enabled = !verifying; next.Visible = !windows; picker.AcceptButton = windows ? download : next; };
-            Action<string> verify = null;
-            verify = async delegate(string path) {
+            Action<string> verify = async delegate(string path) {
                 // Blocks a second verification from a timer tick or Browse while one is already
                 // running, and blocks any verification after the picker starts closing.
                 if (verifying || selection.IsCancellationRequested) return;

@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Forms;
-using RenraTo;
 namespace RenraTo {
  internal static class Program {
   [STAThread] static void Main(string[] args) {

@@ -218,8 +218,8 @@ namespace RenraTo {
                 FileAccess.Read,FileShare.Read)) {
                 // Only images between 1 GiB and 16 GiB are hashed; anything else is rejected
                 // before the download is fetched and hashed.
-                if(input.Length<unchecked((long)1<<30)||
-                    input.Length>unchecked((long)1<<34))
+                if(input.Length<(1L<<30)||
+                    input.Length>(1L<<34))
                     throw new InvalidDataException(
                         "Choose the complete Windows 11 x64 disk image "+
                         "from Microsoft.");
@@ -260,7 +260,7 @@ namespace RenraTo {
                 if((info.Attributes&FileAttributes.ReparsePoint)!=0||
                     info.LastWriteTimeUtc<since||
                     info.LastWriteTimeUtc>DateTime.UtcNow.AddSeconds(-2)||
-                    info.Length<unchecked((long)1<<30))
+                    info.Length<(1L<<30))
                     continue;
                 try {
                     // Opening with FileShare.Read fails while another process holds the file for
