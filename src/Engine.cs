@@ -60,7 +60,7 @@ static class Engine {
             token.ThrowIfCancellationRequested();
             if (!startWriting()) throw new OperationCanceledException(token);
             job = Path.GetTempFileName();
-            File.WriteAllText(job, new JavaScriptSerializer().Serialize(new Dictionary<string, object>{{ "disk", candidate.Disk }, { "erase", !candidate.Refresh }, { "installer", installer }, { "file", new JavaScriptSerializer().Serialize(soltato) }}));
+            File.WriteAllText(job, new JavaScriptSerializer().Serialize(new Dictionary<string, object>{{ "disk", candidate.Disk }, { "size", candidate.SizeGB }, { "erase", !candidate.Refresh }, { "installer", installer }, { "file", new JavaScriptSerializer().Serialize(soltato) }}));
             // The helper is this program again; it prints each whole percent written on a line of its own.
             using (Process helper = Process.Start(new ProcessStartInfo(typeof(Engine).Assembly.Location, "--helper \"" + job + "\"") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true })) {
                 string line; int percent;
@@ -79,7 +79,7 @@ static class Engine {
         int code;
         if (erase) {
             // diskpart formats FAT32 only up to 32 GB, so a larger stick gets a 32000 MB partition.
-            double size; ListDisks().TryGetValue(disk, out size);
+            double size = Convert.ToDouble(work["size"]);
             code = Diskpart("select disk " + disk + "\r\nclean\r\ncreate partition primary" + (size * 1024 > 32000 ? " size=32000" : "") + "\r\nformat fs=fat32 quick label=SOLTATO\r\nassign mount=\"" + folder + "\"", out output);
         } else code = Diskpart("select disk " + disk + "\r\nselect partition 1\r\nassign mount=\"" + folder + "\"", out output);
         if (code != 0) { Directory.Delete(folder); return code; }
